@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using HarmonyLib;
 using PerfectRandom.Sulfur.Core.Weapons;
 using UnityEngine.Rendering;
 

@@ -40,7 +40,7 @@ public sealed class WeaponTiersPlugin : BaseUnityPlugin
         TierGlint.Initialize(glintEnabled,glintStrength,glintSpeed,glintScale,Logger);
         // If any patch fails, everything that did patch is removed and the glint is torn down, so
         // the game runs unmodified instead of half-patched.
-        try{harmony.PatchAll(typeof(WeaponTiersPlugin).Assembly);}catch(Exception e){harmony.UnpatchSelf();TierGlint.Shutdown();Logger.LogError("Weapon Tiers couldn't patch this game version, all patches removed!"+e);return;}
+        try{harmony.PatchAll(typeof(WeaponTiersPlugin).Assembly);}catch(Exception e){harmony.UnpatchAll(harmony.Id);TierGlint.Shutdown();Logger.LogError("Weapon Tiers couldn't patch this game version, all patches removed!"+e);return;}
         Logger.LogInfo("Weapon Tiers 1.2.0 loaded!");
     }
 
@@ -75,7 +75,7 @@ public sealed class WeaponTiersPlugin : BaseUnityPlugin
     {
         // Unpatching first stops patched methods from re-adding glints while they are being torn
         // down.
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         TierGlint.Shutdown();
         SulfuriumTincture.Shutdown();
     }
