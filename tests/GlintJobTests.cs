@@ -86,6 +86,7 @@ public class GlintJobTests
     {
         var camera = new GameObject("Camera").AddComponent<Camera>();
         var rifle = Held(Host.Item(Host.Bag(), Host.Rifle(), 4), false, "Barrel", "Scope");
+        Assert.Equal(4, rifle.GetComponent<HeldWeaponGlint>().Tier);
         var commands = Draw(rifle, camera, camera);
         Assert.Equal(2, commands.rendererLists.Count);
         Assert.Equal(new[] { "Barrel 0", "Barrel 1", "Scope 0", "Scope 1" }, commands.rendererDraws.Select(draw => $"{draw.renderer.name} {draw.submeshIndex}"));
