@@ -145,7 +145,7 @@ namespace SulfurWeaponTiers
             // Redraws the inventory glint for the new tier.
             TierGlint.ApplyInventory(target, (UnityEngine.UI.Image)Artwork.GetValue(target));
             tincture.itemDefinition.PlayUseSound();
-            var splash = tincture.itemDefinition.UseSounds[0];
+            var splash = tincture.itemDefinition.UseSounds.FirstOrDefault();
             if (splash != null)
             {
                 // The shatter starts 35% into the splash, e.g. 0.7 s into a 2 s clip. It runs in

@@ -40,6 +40,7 @@ public class TierJobTests
         var shop = new ShopKeeper { Npc = new Npc { UnitIdentifier = "Gunsmith" } };
         Host.Rolling(3, () => { shop.AddItems(new() { Host.Rifle() }); return 0; });
         Assert.Equal(3, WeaponTierSystem.Read(shop.shopGrid.AllItems()[0].stats));
+        Assert.Equal(1, Host.Rolling(3, () => WeaponTierSystem.Read(Host.Item(shop.shopGrid, Host.Rifle(), 1).stats)));
         Assert.Equal(0, Host.Rolling(3, () => WeaponTierSystem.Read(Host.Item(Host.Bag(), Host.Rifle()).stats)));
     }
 

@@ -100,6 +100,27 @@ public class TinctureJobTests
     }
 
     [Fact]
+    public void TinctureWithoutItsSoundsStillUpgradesAndIsConsumed()
+    {
+        _ = Host.Plugin;
+        Object.Destroy(Host.Plugin);
+        var clips = Resources.FindObjectsOfTypeAll<AudioClip>();
+        foreach (var clip in clips) Object.Destroy(clip);
+        Host.Load();
+        var bag = Host.Bag();
+        var tincture = Host.Item(bag, Tincture());
+        GameManager.Instance = new GameManager { inventoryGrid = bag, stashGrid = new ItemGrid() };
+        bag.HoveredItem = Host.Item(bag, Host.Rifle(), 1);
+        bag.inventoryUI.ItemDragStart(tincture);
+        tincture.OnEndDrag(Left);
+        foreach (var clip in clips) new AudioClip(clip.name, clip.length);
+        Object.Destroy(Host.Plugin);
+        Host.Load();
+        Assert.Equal(2, WeaponTierSystem.Read(bag.HoveredItem.stats));
+        Assert.True(tincture == null);
+    }
+
+    [Fact]
     public void RefusedTincturesGoBackAndOtherDropsAreTheGames()
     {
         var bag = Host.Bag();
