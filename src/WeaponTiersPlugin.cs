@@ -41,7 +41,7 @@ public sealed class WeaponTiersPlugin : BaseUnityPlugin
         // If any patch fails, everything that did patch is removed and the glint is torn down, so
         // the game runs unmodified instead of half-patched.
         try{harmony.PatchAll(typeof(WeaponTiersPlugin).Assembly);}catch(Exception e){harmony.UnpatchAll(harmony.Id);TierGlint.Shutdown();Logger.LogError("Weapon Tiers couldn't patch this game version, all patches removed!"+e);return;}
-        Logger.LogInfo("Weapon Tiers 1.2.0 loaded!");
+        Logger.LogInfo($"{ModName} {ModVersion} loaded!");
     }
 
     private void ConfigureTierMultipliers()
@@ -170,9 +170,9 @@ internal static class PelletPatch
     {
         // Single-pellet shots and untiered items keep the game's value.
         if(pellets<=1||WeaponTierSystem.Read(__instance)==0)return;
-        var mods=__instance.itemAttributes[6].statModifiers;
+        var mods=__instance.itemAttributes[(int)ItemAttributes.Damage].statModifiers;
         float flat=0,additive=0,multiplicative=1;
-        foreach(var m in mods){if(m.SourceId==1398232113u)flat+=m.Value;if(m.Type==StatModifierType.AdditiveNormal)additive+=m.Value;if(m.Type==StatModifierType.MultiplicativeNormal)multiplicative*=1+m.Value;}
+        foreach(var m in mods){if(m.SourceId==WeaponTierSystem.TierId)flat+=m.Value;if(m.Type==StatModifierType.AdditiveNormal)additive+=m.Value;if(m.Type==StatModifierType.MultiplicativeNormal)multiplicative*=1+m.Value;}
         // This adds back (1 - 1/pellets) of the flat bonus. For example, with 4 pellets, a flat
         // bonus of 8 and no other modifiers, 8 × 0.75 = 6 is added. The additive factor is clamped
         // to 0.01–10.
