@@ -254,10 +254,10 @@ namespace SulfurWeaponTiers
             {
                 return true;
             }
-            var paperdoll = ___inventoryUI.paperdoll.hoveredSlot;
+            var paperdollSlot = ___inventoryUI.paperdoll.hoveredSlot;
             // A hovered equipment slot wins over the grid. In the grid, the hovered item comes
             // before the item in the hovered slot.
-            var target = paperdoll != null ? paperdoll.itemInSlot : ___containingGrid.HoveredItem ?? ___containingGrid.HoveredSlot?.ItemInSlot;
+            var target = paperdollSlot != null ? paperdollSlot.itemInSlot : ___containingGrid.HoveredItem ?? ___containingGrid.HoveredSlot?.ItemInSlot;
             if (target == null)
             {
                 // Nothing is under the pointer, so the normal drop runs.

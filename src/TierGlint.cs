@@ -43,9 +43,9 @@ internal static class TierGlint
                 log.LogError("Tier glint shader resource missing!");
                 return;
             }
-            using MemoryStream reader = new();
-            resource.CopyTo(reader);
-            AssetBundle bundle = AssetBundle.LoadFromMemory(reader.ToArray());
+            using MemoryStream buffer = new();
+            resource.CopyTo(buffer);
+            AssetBundle bundle = AssetBundle.LoadFromMemory(buffer.ToArray());
             if (bundle == null)
             {
                 log.LogError("Could not load tier glint shaders!");
